@@ -84,7 +84,7 @@ internal static class AsyncNavmesh {
         } catch (Exception exception) {
             // A missing member or a rejected transpiler undoes every patch made under this id,
             // leaving native loading in place.
-            harmony.UnpatchSelf(); installed = false;
+            harmony.UnpatchAll(HarmonyId); installed = false;
             log.LogWarning("Loadstone async navmesh unavailable; native loading retained: " + exception);
         } finally { patching = false; }
     }
