@@ -80,7 +80,7 @@ public sealed class PluginTests {
 
     [Fact]
     public void LargeAsyncRoundAdoptsDataPreparedBeforeComplete() {
-        var round = Round();
+        var round = Round(6);
         var readyAtComplete = false;
         round.generator.OnGenerationStatusChanged += (_, status) => readyAtComplete |= status == GenerationStatus.Complete && Log.Contains("navmesh ready: 3 surfaces");
         round.StartNewFloor();
