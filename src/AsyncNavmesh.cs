@@ -20,8 +20,6 @@ using HarmonyLib;
 using Unity.AI.Navigation;
 using UnityEngine;
 using UnityEngine.AI;
-using OpCode = System.Reflection.Emit.OpCode;
-using OpCodes = System.Reflection.Emit.OpCodes;
 
 namespace Loadstone.V81;
 
