@@ -301,17 +301,17 @@ internal static class AsyncNavmesh {
     static IEnumerable<CodeInstruction> CompletionBarrier(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase __originalMethod) {
         var code = instructions.ToList();
         var body = __originalMethod.GetMethodBody();
-        var anchors = code.Where(i => i.opcode == OpCodes.Switch).ToArray();
-        if (anchors.Length != 1 || anchors[0].operand is not Label[] cases || body == null || body.LocalVariables.Count < 3 ||
+        var switches = code.Where(i => i.opcode == OpCodes.Switch).ToArray();
+        if (switches.Length != 1 || switches[0].operand is not Label[] cases || body == null || body.LocalVariables.Count < 3 ||
             body.LocalVariables[0].LocalType != typeof(bool) || body.LocalVariables[2].LocalType != changeStatus.DeclaringType)
             return Reject(code, "Unsupported DunGen iterator local/switch layout.");
-        var switchInstruction = anchors[0];
+        var switchInstruction = switches[0];
 
         // Matches the single sequence ldloc.2, ldc.i4.8, call ChangeStatus; load indexes its
         // ldloc.2, where the new code goes.
-        var stores = Enumerable.Range(2, code.Count - 2).Where(i => code[i].Calls(changeStatus) && code[i - 1].opcode == OpCodes.Ldc_I4_8 && code[i - 2].opcode == OpCodes.Ldloc_2).ToArray();
-        if (stores.Length != 1) return Reject(code, "Expected one final ChangeStatus(Complete) call.");
-        var load = stores[0] - 2;
+        var completeCalls = Enumerable.Range(2, code.Count - 2).Where(i => code[i].Calls(changeStatus) && code[i - 1].opcode == OpCodes.Ldc_I4_8 && code[i - 2].opcode == OpCodes.Ldloc_2).ToArray();
+        if (completeCalls.Length != 1) return Reject(code, "Expected one final ChangeStatus(Complete) call.");
+        var load = completeCalls[0] - 2;
         var anchor = code[load];
         // The insertion point must not begin or end a try block, or the inserted code would land
         // on the wrong side of it.
@@ -349,10 +349,10 @@ internal static class AsyncNavmesh {
         // The inserted code can push targets beyond a short branch's one-byte offset range, so
         // each short branch takes its long form, found by dropping the ".s" suffix; for example,
         // br.s becomes br.
-        var shortBranches = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.FieldType == typeof(OpCode)).Select(f => (OpCode)f.GetValue(null)).ToDictionary(op => op.Name);
+        var opcodesByName = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static).Where(f => f.FieldType == typeof(OpCode)).Select(f => (OpCode)f.GetValue(null)).ToDictionary(op => op.Name);
         foreach (var instruction in code) {
             if (instruction.opcode.OperandType == OperandType.ShortInlineBrTarget)
-                instruction.opcode = shortBranches[instruction.opcode.Name[..^2]];
+                instruction.opcode = opcodesByName[instruction.opcode.Name[..^2]];
         }
         return code;
     }
