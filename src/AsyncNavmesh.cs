@@ -90,12 +90,12 @@ internal static class AsyncNavmesh {
     internal static void BeginRound(object instance) { Cancel(); round = instance; }
 
     /// <summary>
-    /// Returns the first Harmony owner patching any given method that is neither of the two ids
-    /// listed here, or null if there is none.
+    /// Returns the first Harmony owner patching any given method that is neither this class's id
+    /// nor the plug-in's, or null if there is none.
     /// </summary>
     static string ForeignOwner(params MethodBase[] methods) => methods
         .Select(Harmony.GetPatchInfo).Where(info => info != null).SelectMany(info => info.Owners)
-        .FirstOrDefault(owner => owner != HarmonyId && owner != "com.renlaria.loadstone");
+        .FirstOrDefault(owner => owner != HarmonyId && owner != Plugin.Id);
 
     internal static bool ShouldPrepare(object generator) {
         try {
