@@ -4,6 +4,7 @@
  * and the generator's asynchronous setting. A member the game lacks stays null, and the install or
  * check that needs it fails into native loading.
  */
+using System;
 using System.Reflection;
 using HarmonyLib;
 
@@ -17,8 +18,8 @@ internal sealed class RuntimeBindings {
         var round = AccessTools.TypeByName("RoundManager");
         var generatorType = AccessTools.TypeByName("DunGen.DungeonGenerator");
         return new() {
-            FinishGeneratingLevel = round == null ? null : AccessTools.DeclaredMethod(round, "FinishGeneratingLevel", new System.Type[0]),
-            StartNewFloor = round == null ? null : AccessTools.DeclaredMethod(round, "StartNewFloor", new System.Type[0]),
+            FinishGeneratingLevel = round == null ? null : AccessTools.DeclaredMethod(round, "FinishGeneratingLevel", Type.EmptyTypes),
+            StartNewFloor = round == null ? null : AccessTools.DeclaredMethod(round, "StartNewFloor", Type.EmptyTypes),
             generator = round == null ? null : AccessTools.DeclaredField(round, "generator"),
             players = round == null ? null : AccessTools.DeclaredField(round, "playerCount"),
             asynchronous = generatorType == null ? null : AccessTools.DeclaredField(generatorType, "GenerateAsynchronously")
