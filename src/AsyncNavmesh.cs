@@ -305,7 +305,6 @@ internal static class AsyncNavmesh {
         if (switches.Length != 1 || switches[0].operand is not Label[] cases || body == null || body.LocalVariables.Count < 3 ||
             body.LocalVariables[0].LocalType != typeof(bool) || body.LocalVariables[2].LocalType != changeStatus.DeclaringType)
             return Reject(code, "Unsupported DunGen iterator local/switch layout.");
-        var switchInstruction = switches[0];
 
         // Matches the single sequence ldloc.2, ldc.i4.8, call ChangeStatus; load indexes its
         // ldloc.2, where the new code goes.
@@ -345,7 +344,7 @@ internal static class AsyncNavmesh {
             new CodeInstruction(OpCodes.Ldc_I4_1), new CodeInstruction(OpCodes.Stloc_0), new CodeInstruction(OpCodes.Leave, finished), loadThis,
             new CodeInstruction(OpCodes.Ldc_I4_M1), new CodeInstruction(OpCodes.Stfld, state)
         });
-        switchInstruction.operand = cases.Concat(new[] { passthrough }).ToArray();
+        switches[0].operand = cases.Concat(new[] { passthrough }).ToArray();
         // The inserted code can push targets beyond a short branch's one-byte offset range, so
         // each short branch takes its long form, found by dropping the ".s" suffix; for example,
         // br.s becomes br.
