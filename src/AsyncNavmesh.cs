@@ -298,7 +298,7 @@ internal static class AsyncNavmesh {
     /// the MoveNext result, local 2 holding the generator, and an ending of ldloc.0 followed by
     /// ret.
     /// </summary>
-    static IEnumerable<CodeInstruction> CompletionBarrier(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase __originalMethod) {
+    static IEnumerable<CodeInstruction> CompletionBarrier(IEnumerable<CodeInstruction> instructions, ILGenerator ilGenerator, MethodBase __originalMethod) {
         var code = instructions.ToList();
         var body = __originalMethod.GetMethodBody();
         var switches = code.Where(i => i.opcode == OpCodes.Switch).ToArray();
@@ -323,8 +323,8 @@ internal static class AsyncNavmesh {
         var retIndex = code.FindLastIndex(i => i.opcode == OpCodes.Ret);
         if (retIndex < 1 || code[retIndex - 1].opcode != OpCodes.Ldloc_0) return Reject(code, "Unsupported DunGen iterator return layout.");
         // Jumping to finished makes MoveNext return whatever local 0 holds.
-        var finished = generator.DefineLabel(); Labels(code[retIndex - 1]).Add(finished);
-        var passthrough = generator.DefineLabel(); var resume = generator.DefineLabel();
+        var finished = ilGenerator.DefineLabel(); Labels(code[retIndex - 1]).Add(finished);
+        var passthrough = ilGenerator.DefineLabel(); var resume = ilGenerator.DefineLabel();
         var guardedLoad = new CodeInstruction(OpCodes.Ldloc_2);
         // Labels that pointed at the completion step move to the guard, so every path into
         // completion first asks ShouldPrepare. The original ldloc.2 keeps only resume.
